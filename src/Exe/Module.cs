@@ -10,7 +10,7 @@ class Module
 	internal static int fixedAnchor = 0;
 
 	[STAThread]
-	internal static int main(string[] args)
+	internal static int Main(string[] args)
 	{
 		try
 		{

@@ -23,10 +23,10 @@ namespace BOS
 		
 			if (!Path.IsPathRooted (configPathFile))
 			{
-				path = @Directory.GetCurrentDirectory () + '\\' + configPathFile;
+				path = @Directory.GetCurrentDirectory () + Path.DirectorySeparatorChar + configPathFile;
 			}
 
-			basePath_ = path.Remove (path.LastIndexOf('\\') + 1);
+			basePath_ = path.Remove (path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
 			XmlNode node = rootNode_.SelectSingleNode ("child::BasePath");
 			if (node != null)
@@ -388,9 +388,9 @@ namespace BOS
 				path = @basePath_ + node.InnerText;
 			}
 
-			if (path[path.Length - 1] != '\\')
+			if (path[path.Length - 1] != Path.DirectorySeparatorChar)
 			{
-				path = path + '\\';
+				path = path + Path.DirectorySeparatorChar;
 			}
 
 			basePath_ = path;		// Accept the path variable.
