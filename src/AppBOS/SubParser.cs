@@ -131,9 +131,12 @@ namespace BOS
 					// Set property to object.
 					XmlNode indexNode = prop.SelectSingleNode ("child::Index");
 					object[] indices = null;
+					XmlNode valueNode = prop;
 					if (indexNode != null)
 					{
 						indices = ParseParams (indexNode);
+						valueNode = prop.CloneNode (true);
+						valueNode.RemoveChild (valueNode.SelectSingleNode ("child::Index"));
 					}
 
 					XmlNode node2 = prop.SelectSingleNode ("child::Calls");
@@ -143,7 +146,7 @@ namespace BOS
 					}
 					else
 					{
-						info.SetValue (obj, ParseParam (prop), indices);
+						info.SetValue (obj, ParseParam (valueNode), indices);
 					}
 				}
 				else
@@ -219,7 +222,7 @@ namespace BOS
 					continue;
 				}
 
-				if (mi.ContainsGenericParameters && methodGenericParams != mi.GetGenericArguments ())
+				if (mi.ContainsGenericParameters && methodGenericParams.Length != mi.GetGenericArguments ().Length)
 				{
 					continue;
 				}
