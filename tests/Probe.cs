@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace BOS.Tests
 {
@@ -33,9 +34,14 @@ namespace BOS.Tests
 			Console.WriteLine (s + ":" + Text + ":" + Field);
 		}
 
-		public void Show (string s, int i, bool b, long l)
+		public void Show (string s, int i, bool b, long l, float f, double d, decimal m)
 		{
-			Console.WriteLine (s + " " + i + " " + b + " " + l);
+			Console.WriteLine (string.Format (CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4} {5} {6}", s, i, b, l, f, d, m));
+		}
+
+		public void Show (object o)
+		{
+			Console.WriteLine ("object " + o);
 		}
 
 		public void Show<T> (string s)

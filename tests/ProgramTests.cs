@@ -29,6 +29,7 @@ namespace BOS.Tests
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = info.RedirectStandardError = true;
 			info.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Error";
+			info.EnvironmentVariables["LC_ALL"] = "de_DE.UTF-8";	// a culture that writes 1,5 for 1.5
 			using (Process p = Process.Start (info))
 			{
 				Task<string> output = p.StandardOutput.ReadToEndAsync (), errors = p.StandardError.ReadToEndAsync ();
@@ -111,7 +112,9 @@ namespace BOS.Tests
 				+ "<P name=\"Field\" type=\"System.String\">set</P><P name=\"Inner\"><Calls>" + string.Format (say, "inner") + "</Calls></P></Properties>"
 				+ "<Calls>" + string.Format (say, "c1")
 				+ "<Call><Method>Show</Method><Params><P type=\"System.String\">x</P><P type=\"System.Int32\">7</P>"
-				+ "<P type=\"System.Boolean\">true</P><P type=\"System.Int64\">9</P></Params></Call>"
+				+ "<P type=\"System.Boolean\">true</P><P type=\"System.Int64\">9</P><P type=\"System.Single\">0.5</P>"
+				+ "<P type=\"System.Double\">1.5</P><P type=\"System.Decimal\">2.5</P></Params></Call>"
+				+ "<Call><Method>Show</Method><Params><P type=\"System.Object\">any</P></Params></Call>"
 				+ "<Call><Method>Next</Method>" + string.Format (say, "nested") + "</Call>"
 				+ "<Call><Method>Take</Method><Params><P type=\"Component\">" + ProbeID + "<CreateParams><P type=\"System.String\">fresh</P></CreateParams></P></Params></Call>"
 				+ "<Call><Method>Take</Method><Params><P type=\"Component\">" + ProbeID + "<RefObj>later</RefObj></P></Params></Call></Calls></Object>"
@@ -122,7 +125,7 @@ namespace BOS.Tests
 				+ "<Calls>" + string.Format (say, "g2") + "</Calls></Object>"
 				+ "<Object><MarkName>later</MarkName>" + ProbeID + "<CreateParams><P type=\"System.String\">later</P></CreateParams></Object>"
 				+ End + "</Objects>"));
-			foreach (string line in new[] { "inner:next:", "c1:prop:set", "x 7 True 9", "nested:next:", "taken:fresh:", "taken:later:", "c2::\n", "g2:made,2:kept" })
+			foreach (string line in new[] { "inner:next:", "c1:prop:set", "x 7 True 9 0.5 1.5 2.5", "object any", "nested:next:", "taken:fresh:", "taken:later:", "c2::\n", "g2:made,2:kept" })
 			{
 				Assert.Contains (line, output);
 			}

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Xml;
 using System.Reflection;
 
@@ -363,6 +364,10 @@ namespace BOS
 				{
 					type = typeof(double);
 				}
+				else if (n.InnerText == "System.Object")
+				{
+					type = typeof(object);
+				}
 				else if (n.InnerText == "Component")
 				{
 					// To get the type is the tricky thing!
@@ -426,7 +431,7 @@ namespace BOS
 			}
 			else if (typeNode.InnerText == "System.Decimal")
 			{
-				param = Convert.ToDecimal(node.InnerText);
+				param = Convert.ToDecimal(node.InnerText, CultureInfo.InvariantCulture);
 			}
 			else if (typeNode.InnerText == "System.Boolean")
 			{
@@ -466,11 +471,15 @@ namespace BOS
 			}
 			else if (typeNode.InnerText == "System.Single")
 			{
-				param = Convert.ToSingle(node.InnerText);
+				param = Convert.ToSingle(node.InnerText, CultureInfo.InvariantCulture);
 			}
 			else if (typeNode.InnerText == "System.Double")
 			{
-				param = Convert.ToDouble(node.InnerText);
+				param = Convert.ToDouble(node.InnerText, CultureInfo.InvariantCulture);
+			}
+			else if (typeNode.InnerText == "System.Object")
+			{
+				param = node.InnerText;
 			}
 			else if (typeNode.InnerText == "Component")
 			{
