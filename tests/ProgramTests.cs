@@ -91,7 +91,7 @@ namespace BOS.Tests
 				+ "<Object><MarkName>greeter</MarkName>" + GreeterID + "<Properties><P name=\"Greeting\" type=\"System.String\">Hi</P></Properties>"
 				+ "<Calls><Call><Method>Greet</Method><Params><P type=\"System.String\">explicit</P></Params></Call></Calls></Object>"
 				+ "<Object><MarkName>a</MarkName><CompID><Name>A</Name><Desc>a</Desc><Unique>1</Unique></CompID></Object>"
-				+ End + "</Objects><Components><ExtComps>"
+				+ End + "</Objects><Components><ExtComps><!-- A over B -->"
 				+ "<ExtComp><CompID><Name>A</Name><Desc>a</Desc><Unique>1</Unique></CompID><Definition><CompID><Name>B</Name><Desc>b</Desc><Unique>1</Unique></CompID>"
 				+ "<Calls><Call><Method>Say</Method><Params><P type=\"System.String\">a</P></Params></Call></Calls></Definition></ExtComp>"
 				+ "<ExtComp><CompID><Name>B</Name><Desc>b</Desc><Unique>1</Unique></CompID><Definition>" + ProbeID
@@ -107,7 +107,7 @@ namespace BOS.Tests
 		public void Objects_AreMadeWithTheirParamsPropertiesAndCalls ()
 		{
 			const string say = "<Call><Method>Say</Method><Params><P type=\"System.String\">{0}</P></Params></Call>";
-			string output = Run (Write (Sys + Raw + "<Objects>"
+			string output = Run (Write (Sys + Raw + "<Objects><!-- c1 -->"
 				+ "<Object><MarkName>c1</MarkName>" + ProbeID + "<Properties><P name=\"Text\" type=\"System.String\">prop</P>"
 				+ "<P name=\"Field\" type=\"System.String\">set</P><P name=\"Inner\"><Calls>" + string.Format (say, "inner") + "</Calls></P></Properties>"
 				+ "<Calls>" + string.Format (say, "c1")
@@ -118,7 +118,7 @@ namespace BOS.Tests
 				+ "<Call><Method>Next</Method>" + string.Format (say, "nested") + "</Call>"
 				+ "<Call><Method>Take</Method><Params><P type=\"Component\">" + ProbeID + "<CreateParams><P type=\"System.String\">fresh</P></CreateParams></P></Params></Call>"
 				+ "<Call><Method>Take</Method><Params><P type=\"Component\">" + ProbeID + "<RefObj>later</RefObj></P></Params></Call></Calls></Object>"
-				+ "<Object><MarkName>c2</MarkName>" + ProbeID + "<CreateType>Create</CreateType><Calls>" + string.Format (say, "c2") + "</Calls></Object>"
+				+ "<Object><MarkName>c2</MarkName>" + ProbeID.Replace ("<Desc>", "<!-- desc --><Desc>") + "<CreateType>Create</CreateType><Calls>" + string.Format (say, "c2") + "</Calls></Object>"
 				+ "<Object><MarkName>g1</MarkName>" + ProbeID + "<CreateType>Get</CreateType><CreateParams><P type=\"System.String\">made</P><P type=\"System.Int32\">2</P></CreateParams>"
 				+ "<Properties><P name=\"Field\" type=\"System.String\">kept</P></Properties></Object>"
 				+ "<Object><MarkName>g2</MarkName>" + ProbeID + "<CreateType>Get</CreateType><CreateParams><P type=\"System.String\">other</P></CreateParams>"

@@ -105,7 +105,8 @@ namespace BOS
 		/// <returns>A CompID object created from the specified node.</returns>
 		protected CompID ParseCompID (XmlNode node)
 		{
-			CompID id = new CompID(node.ChildNodes[0].InnerText, node.ChildNodes[1].InnerText, node.ChildNodes[2].InnerText);
+			XmlNodeList parts = node.SelectNodes ("child::*");
+			CompID id = new CompID(parts[0].InnerText, parts[1].InnerText, parts[2].InnerText);
 			return id;
 		}
 

@@ -113,7 +113,7 @@ namespace BOS
 			{
 				if (n.LocalName == "ExtComps")
 				{
-					foreach (XmlNode ec in n.ChildNodes)
+					foreach (XmlNode ec in n.SelectNodes ("child::*"))
 					{
 						ParseExtComponent (ec);
 					}
@@ -335,9 +335,10 @@ namespace BOS
 
 		void ParseObjects (XmlNode objsNode)
 		{
-			for (int i = 0; i < objsNode.ChildNodes.Count; ++i)
+			XmlNodeList nodes = objsNode.SelectNodes ("child::*");
+			for (int i = 0; i < nodes.Count; ++i)
 			{
-				XmlNode node = objsNode.ChildNodes[i];
+				XmlNode node = nodes[i];
 				if (node.SelectSingleNode("child::MarkName") != null)
 				{
 					ParseNamedObject(node);
