@@ -22,7 +22,7 @@ namespace BOS.Tests
 		/// <summary>
 		/// Start the built program from its folder as a user does; what it printed.
 		/// </summary>
-		public static string Run (string args)
+		public static string Run (string args, int exitCode = 0)
 		{
 			ProcessStartInfo info = new ProcessStartInfo ("mono", "Exe.exe " + args);
 			info.WorkingDirectory = Bin;
@@ -39,7 +39,7 @@ namespace BOS.Tests
 					Assert.Fail ("The program did not exit.");
 				}
 
-				Assert.Equal (0, p.ExitCode);
+				Assert.Equal (exitCode, p.ExitCode);
 				Assert.DoesNotContain ("Unhandled", errors.Result);
 				return output.Result + errors.Result;
 			}
@@ -156,7 +156,7 @@ namespace BOS.Tests
 			"BOS: The requested property (field) does not exist: Nope")]
 		public void Errors_AreReportedWithTheirMessage (string config, string message)
 		{
-			Assert.Contains (message, Run (config == null ? "cfg/missing.xml" : Write (config)));
+			Assert.Contains (message, Run (config == null ? "cfg/missing.xml" : Write (config), 255));
 		}
 
 		[Fact]

@@ -47,6 +47,7 @@ class Module
 		{
 			Trace.TraceError(e.Message);
 			Trace.Fail(e.Message);
+			return -1;
 		}
 
 		return 0;
