@@ -1,14 +1,10 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Threading;
 
 
 class Module
 {
-	[FixedAddressValueType]
-	internal static int fixedAnchor = 0;
-
 	[STAThread]
 	internal static int Main(string[] args)
 	{
