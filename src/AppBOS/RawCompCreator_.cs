@@ -20,12 +20,12 @@ namespace BOS
 		{
 			Type[] types = LoadAssembly().GetTypes();
 
-			Type type_ = typeof(Creator_<O>);
+			Type creatorType = typeof(Creator_<O>);
 
 			// Find Creator_<O> class
 			for (int i = 0; i < types.Length; ++i)
 			{
-				if (types[i].IsPublic && type_.IsAssignableFrom(types[i]))
+				if (types[i].IsPublic && creatorType.IsAssignableFrom(types[i]))
 				{
 					object creator = types[i].GetConstructor(Type.EmptyTypes)
 						.Invoke(Type.EmptyTypes);

@@ -29,15 +29,15 @@ namespace BOS
 
 			CompID compID = ParseCompID (compIDNode);
 
-			compIDNode = node.SelectSingleNode ("child::CreateType");
+			XmlNode createTypeNode = node.SelectSingleNode ("child::CreateType");
 			bool isCreate = true;
-			if (compIDNode != null)
+			if (createTypeNode != null)
 			{
-				if (compIDNode.InnerText == "Create")
+				if (createTypeNode.InnerText == "Create")
 				{
 					isCreate = true;
 				}
-				else if (compIDNode.InnerText == "Get")
+				else if (createTypeNode.InnerText == "Get")
 				{
 					isCreate = false;
 				}
@@ -72,10 +72,10 @@ namespace BOS
 				SetProperties (compObj, setPropsNode);
 			}
 
-			compIDNode = node.SelectSingleNode ("child::Calls");
-			if (compIDNode != null)
+			XmlNode callsNode = node.SelectSingleNode ("child::Calls");
+			if (callsNode != null)
 			{
-				MakeCalls (compObj, compIDNode);
+				MakeCalls (compObj, callsNode);
 			}
 
 			return compObj;
@@ -141,10 +141,10 @@ namespace BOS
 						valueNode.RemoveChild (valueNode.SelectSingleNode ("child::Index"));
 					}
 
-					XmlNode node2 = prop.SelectSingleNode ("child::Calls");
-					if (node2 != null)
+					XmlNode callsNode = prop.SelectSingleNode ("child::Calls");
+					if (callsNode != null)
 					{
-						MakeCalls (info.GetValue (obj, indices), node2);
+						MakeCalls (info.GetValue (obj, indices), callsNode);
 					}
 					else
 					{
@@ -161,10 +161,10 @@ namespace BOS
 					}
 
 					// Set field to object.
-					XmlNode node3 = prop.SelectSingleNode ("child::Calls");
-					if (node3 != null)
+					XmlNode callsNode = prop.SelectSingleNode ("child::Calls");
+					if (callsNode != null)
 					{
-						MakeCalls (finfo.GetValue (obj), node3);
+						MakeCalls (finfo.GetValue (obj), callsNode);
 					}
 					else
 					{
@@ -200,11 +200,11 @@ namespace BOS
 				methodParamTypes = ParseParamTypeList(paramsNode);
 			}
 
-			methodNode = node.SelectSingleNode ("child::GenericParams");
+			XmlNode genericParamsNode = node.SelectSingleNode ("child::GenericParams");
 			Type[] methodGenericParams = null;
-			if (methodNode != null)
+			if (genericParamsNode != null)
 			{
-				methodGenericParams = ParseParamTypeList (methodNode);
+				methodGenericParams = ParseParamTypeList (genericParamsNode);
 			}
 
 			MethodInfo[] methods = obj.GetType ().GetMethods ();
@@ -268,20 +268,19 @@ namespace BOS
 				method = method.MakeGenericMethod (methodGenericParams);
 			}
 
-			object[] types = Type.EmptyTypes;
+			object[] args = Type.EmptyTypes;
 
-			XmlNode node2 = node.SelectSingleNode ("child::Params");
-			if (node2 != null)
+			if (paramsNode != null)
 			{
-				types = ParseParams (node2);
+				args = ParseParams (paramsNode);
 			}
 
-			object ret = method.Invoke (obj, types);
+			object ret = method.Invoke (obj, args);
 
-			methodNode = node.SelectSingleNode ("child::Call");
-			if (methodNode != null)
+			XmlNode callNode = node.SelectSingleNode ("child::Call");
+			if (callNode != null)
 			{
-				MakeCall (ret, methodNode);
+				MakeCall (ret, callNode);
 			}
 		}
 
@@ -372,8 +371,8 @@ namespace BOS
 				else if (n.InnerText == "Component")
 				{
 					// To get the type is the tricky thing!
-					XmlNode n1 = parameters[i].SelectSingleNode("child::CompID");
-					CompID id = ParseCompID(n1);
+					XmlNode compIDNode = parameters[i].SelectSingleNode("child::CompID");
+					CompID id = ParseCompID(compIDNode);
 
 					type = GetCenterAndGetCompType(id);
 				}

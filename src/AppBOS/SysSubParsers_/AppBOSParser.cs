@@ -84,10 +84,9 @@ namespace BOS
 				throw new ApplicationException ("BOS: " + "The input xml must contain a subroot element named as Sys.");
 			}
 
-			string fn;
-			string fp = null;
-			fn = null;
-			Type[] types = ParseDllNode (sysNode, ref fp, ref fn).GetTypes();
+			string fullName = null;
+			string pathFile = null;
+			Type[] types = ParseDllNode (sysNode, ref fullName, ref pathFile).GetTypes();
 			int i = 0;
 			for (; i < types.Length; ++i)
 			{
@@ -287,13 +286,13 @@ namespace BOS
 
 			CompID regCompID = ParseCompID(compIDNode);
 
-			compIDNode = node.SelectSingleNode ("child::Definition");
-			if (compIDNode == null)
+			XmlNode defNode = node.SelectSingleNode ("child::Definition");
+			if (defNode == null)
 			{
 				throw new ApplicationException ("BOS: " + "ExtComp section must contain a Definition element. ");
 			}
 
-			XmlNode defCompIDNode = compIDNode.SelectSingleNode ("child::CompID");
+			XmlNode defCompIDNode = defNode.SelectSingleNode ("child::CompID");
 			if (defCompIDNode == null)
 			{
 				throw new ApplicationException ("BOS: " + "Definition section must contain a CompID element. ");
@@ -323,7 +322,7 @@ namespace BOS
 
 			ConstructorInfo ctor = creatorType.GetConstructor (new Type[] {typeof (XmlNode)});
 		
-			object[] prms = new object[1]{compIDNode};
+			object[] prms = new object[1]{defNode};
 
 			object creator = ctor.Invoke (prms);
 
