@@ -25,10 +25,9 @@ namespace BOS
 					throw new ApplicationException("BOS: " + "Can not find config File. " + configfile);
 				}
 
-				Center sys;
 				Parser psr = new Parser();
 
-				sys = psr.Init(configfile);
+				Center sys = psr.Init(configfile);
 				if (sys == null)
 				{
 					throw new ApplicationException("BOS: " + "Failed to parse the input config file. " + configfile);

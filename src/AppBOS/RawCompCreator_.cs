@@ -34,24 +34,20 @@ namespace BOS
 				}
 			}
 
-			string bl = " ";
-			throw new ApplicationException("BOS: " + "The dll " + dllPathFile_ + bl + dllFullName_ + bl 
+			throw new ApplicationException("BOS: " + "The dll " + dllPathFile_ + " " + dllFullName_ + " "
 				+ "does not contain public creator for component " + typeof(O).FullName);
 		}
 
 		Assembly LoadAssembly ()
 		{
-			// fisrt use local, second use GAC
-			string dllp = dllPathFile_;
-			string dllf = dllFullName_;
-
-			if (dllp == null && dllf == null)
+			// first use local, second use GAC
+			if (dllPathFile_ == null && dllFullName_ == null)
 			{
 				throw new ApplicationException("BOS: " + "Internal error.");
 			}
 
 			Assembly asb = null;
-			if (dllp != null)
+			if (dllPathFile_ != null)
 			{
 				try
 				{
@@ -63,10 +59,9 @@ namespace BOS
 
 			if (asb == null)
 			{
-				string dllfn = dllFullName_;
-				if (dllfn != null)
+				if (dllFullName_ != null)
 				{
-					asb = Assembly.Load (dllfn);
+					asb = Assembly.Load (dllFullName_);
 					if (asb == null)
 					{
 						throw new ApplicationException ("BOS: " + "Failed to load assembly: " + dllFullName_);

@@ -23,7 +23,7 @@ namespace BOS
 		
 			if (!Path.IsPathRooted (configPathFile))
 			{
-				path = @Directory.GetCurrentDirectory () + Path.DirectorySeparatorChar + configPathFile;
+				path = Directory.GetCurrentDirectory () + Path.DirectorySeparatorChar + configPathFile;
 			}
 
 			basePath_ = path.Remove (path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
@@ -102,7 +102,7 @@ namespace BOS
 				CenterHintAndAbort();
 			}
 
-			return (Center)((Creator_<Center>)types[i].GetConstructor(Type.EmptyTypes)
+			return ((Creator_<Center>)types[i].GetConstructor(Type.EmptyTypes)
 				.Invoke(Type.EmptyTypes)).Do (null);
 		}
 
@@ -141,8 +141,7 @@ namespace BOS
 				//      <PathFile></PathFile>
 				//    </Dll>
 				// </RawComp>
-				CompID id = default(CompID);
-				id = ParseCompID (compIDNode);
+				CompID id = ParseCompID (compIDNode);
 				ParseExplicitRawComp(node, id);
 			}
 			else
@@ -191,8 +190,7 @@ namespace BOS
 
 			if (type == null)
 			{
-				string bl = " ";
-				throw new ApplicationException("BOS: " + "The dll " + pathFile + bl + fullName + bl 
+				throw new ApplicationException("BOS: " + "The dll " + pathFile + " " + fullName + " "
 					+ "does not contain public creator for the specified component. \n"
 					+ ShowCompID(compID));
 			}
@@ -298,8 +296,7 @@ namespace BOS
 				throw new ApplicationException ("BOS: " + "Definition section must contain a CompID element. ");
 			}
 
-			CompID refCompID = default(CompID);
-			refCompID = this.ParseCompID (defCompIDNode);
+			CompID refCompID = this.ParseCompID (defCompIDNode);
 		
 			Type refCompType = GetCenterAndGetCompType(refCompID);
 			if (refCompType == null)
@@ -312,19 +309,11 @@ namespace BOS
 					+ ShowCompID(refCompID));
 			}
 
-			Type[] componentTypeArg = new Type[1];
-
-			componentTypeArg[0] = refCompType;
-
-			Type creatorType = typeof (ExtCompCreator_<>);
-
-			creatorType = creatorType.MakeGenericType (componentTypeArg);
+			Type creatorType = typeof (ExtCompCreator_<>).MakeGenericType (refCompType);
 
 			ConstructorInfo ctor = creatorType.GetConstructor (new Type[] {typeof (XmlNode)});
 		
-			object[] prms = new object[1]{defNode};
-
-			object creator = ctor.Invoke (prms);
+			object creator = ctor.Invoke (new object[] {defNode});
 
 			this.RegisterComp(refCompType, regCompID, creator);
 
@@ -385,7 +374,7 @@ namespace BOS
 			}
 			else
 			{
-				path = @basePath_ + node.InnerText;
+				path = basePath_ + node.InnerText;
 			}
 
 			if (path[path.Length - 1] != Path.DirectorySeparatorChar)
@@ -428,19 +417,11 @@ namespace BOS
 		void RegisterRawComp (Type compType, string dllFullName, string dllPathFile)
 		{
 			// Create RawCompCreator_<Type O> object. 
-			Type[] componentTypeArg = new Type[1];
-
-			componentTypeArg[0] = compType;
-
-			Type creatorType = typeof (RawCompCreator_<>);
-
-			creatorType = creatorType.MakeGenericType (componentTypeArg);
+			Type creatorType = typeof (RawCompCreator_<>).MakeGenericType (compType);
 
 			ConstructorInfo ctor = creatorType.GetConstructor (new Type[] {typeof(string), typeof(string)});
 
-			object[] prms = new object[2]{dllFullName, dllPathFile};
-
-			object creator = ctor.Invoke (prms);
+			object creator = ctor.Invoke (new object[] {dllFullName, dllPathFile});
 
 			CompID id = new CompID(compType);
 
@@ -455,16 +436,9 @@ namespace BOS
 				throw new ApplicationException ("BOS: " + "Can not find correct Register method from BOS::Center.");
 			}
 
-			Type[] componentTypeArg = new Type[1];
-			componentTypeArg[0] = compType;
+			method = method.MakeGenericMethod (compType);
 
-			method = method.MakeGenericMethod (componentTypeArg);
-
-			object[] parms = new object[2];
-			parms[0] = compID;
-			parms[1] = creator;
-
-			method.Invoke (AppBOS.GetCenter(), parms);
+			method.Invoke (AppBOS.GetCenter(), new object[] {compID, creator});
 		}
 
 		/// <summary>
@@ -543,10 +517,9 @@ namespace BOS
 
 		static string ShowCompID (CompID compid)
 		{
-			string tag = "\n";
-			return ("  Name: " + compid.name_ + tag) +
-				"  Desc: " + compid.desc_ + tag +
-				"  Unique: " + compid.unique_ + tag;
+			return "  Name: " + compid.name_ + "\n" +
+				"  Desc: " + compid.desc_ + "\n" +
+				"  Unique: " + compid.unique_ + "\n";
 		}
 
 		readonly Dictionary<String, Object> objs_ = new Dictionary<string, Object>();
